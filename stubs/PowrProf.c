@@ -1,0 +1,45 @@
+/* Stand-in for Windows' PowrProf.dll on Linux: GetPwrCapabilities only, as PowerManager calls it.
+ * The sleep states come from the kernel's /sys/power/state: "standby" or "freeze" is S1,
+ * "mem" S3, "disk" S4; S5 is always there. */
+#include <stdio.h>
+#include <string.h>
+
+typedef struct { unsigned int Granularity, Capacity; } BATTERY_REPORTING_SCALE;
+
+/* As PowerManager's SYSTEM_POWER_CAPABILITIES is marshalled: each Boolean a 4-byte BOOL. */
+typedef struct {
+    int PowerButtonPresent, SleepButtonPresent, LidPresent;
+    int SystemS1, SystemS2, SystemS3, SystemS4, SystemS5;
+    int HiberFilePresent, FullWake, VideoDimPresent, ApmPresent, UpsPresent;
+    int ThermalControl, ProcessorThrottle;
+    unsigned char ProcessorMinThrottle, ProcessorMaxThrottle;
+    int FastSystemS4;
+    unsigned char spare2[3];
+    int DiskSpinDown;
+    unsigned char spare3[8];
+    int SystemBatteriesPresent, BatteriesAreShortTerm;
+    BATTERY_REPORTING_SCALE BatteryScale[3];
+    int AcOnLineWake, SoftLidWake, RtcWake, MinDeviceWakeState, DefaultLowLatencyWake;
+} SYSTEM_POWER_CAPABILITIES;
+
+int GetPwrCapabilities(SYSTEM_POWER_CAPABILITIES *caps)
+{
+    char states[256] = "", *word;
+    FILE *f = fopen("/sys/power/state", "r");
+    memset(caps, 0, sizeof *caps);
+    if (f) {
+        if (!fgets(states, sizeof states, f))
+            states[0] = 0;
+        fclose(f);
+    }
+    for (word = strtok(states, " \n"); word; word = strtok(NULL, " \n")) {
+        if (!strcmp(word, "standby") || !strcmp(word, "freeze"))
+            caps->SystemS1 = 1;
+        else if (!strcmp(word, "mem"))
+            caps->SystemS3 = 1;
+        else if (!strcmp(word, "disk"))
+            caps->SystemS4 = 1;
+    }
+    caps->SystemS5 = 1;
+    return 1;
+}
