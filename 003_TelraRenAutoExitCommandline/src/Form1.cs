@@ -50,37 +50,37 @@ namespace TelraRen.AutoExit.Commandline
 				info.Machine = machinename;
 				switch (option) {
 					case "/logoff":
-						info.ShutdownMethod = AutoExitShutdownMethod.Logoff;
+						info.ShutdownMethod = ShutdownMethod.LogOff;
 						break;
 					case "/logoffforce":
-						info.ShutdownMethod = AutoExitShutdownMethod.LogoffForce;
+						info.ShutdownMethod = ShutdownMethod.LogOffForce;
 						break;
 					case "/shutdown":
-						info.ShutdownMethod = AutoExitShutdownMethod.Shutdown;
+						info.ShutdownMethod = ShutdownMethod.Shutdown;
 						break;
 					case "/shutdownforce":
-						info.ShutdownMethod = AutoExitShutdownMethod.ShutdownForce;
+						info.ShutdownMethod = ShutdownMethod.ShutdownForce;
 						break;
 					case "/reboot":
-						info.ShutdownMethod = AutoExitShutdownMethod.Reboot;
+						info.ShutdownMethod = ShutdownMethod.Reboot;
 						break;
 					case "/rebootforce":
-						info.ShutdownMethod = AutoExitShutdownMethod.RebootForce;
+						info.ShutdownMethod = ShutdownMethod.RebootForce;
 						break;
 					case "/hibernate":
-						info.ShutdownMethod = AutoExitShutdownMethod.Hibernate;
+						info.ShutdownMethod = ShutdownMethod.Hibernate;
 						break;
 					case "/hibernateforce":
-						info.ShutdownMethod = AutoExitShutdownMethod.HibernateForce;
+						info.ShutdownMethod = ShutdownMethod.HibernateForce;
 						break;
 					case "/suspend":
-						info.ShutdownMethod = AutoExitShutdownMethod.Suspend;
+						info.ShutdownMethod = ShutdownMethod.Suspend;
 						break;
 					case "/suspendforce":
-						info.ShutdownMethod = AutoExitShutdownMethod.SuspendForce;
+						info.ShutdownMethod = ShutdownMethod.SuspendForce;
 						break;
 					case "/lockworkstation":
-						info.ShutdownMethod = AutoExitShutdownMethod.LockWorkstation;
+						info.ShutdownMethod = ShutdownMethod.LockWorkstation;
 						break;
 					case "/message":
 						// A message needs the third argument; without it the exit code is 912, not
@@ -90,7 +90,7 @@ namespace TelraRen.AutoExit.Commandline
 							_ExitApplication(912);
 							return;
 						}
-						info.ShutdownMethod = AutoExitShutdownMethod.JustAMessage;
+						info.ShutdownMethod = ShutdownMethod.Message;
 						// A message is sent on its own path and returns early, so the action call
 						// below never runs for it.
 						aeg.SendMessageToClient(info, msg);

@@ -131,7 +131,7 @@ namespace TelraRen.AutoExit.Tray
                     try
                     {
                         PowerManager pwr = new PowerManager();
-                        if ((!pwr.IsHibernationSupported()) && (actionid == (int)ActionID.Hibernate))
+                        if ((!pwr.IsHibernationSupported()) && (actionid == (int)ShutdownMethod.Hibernate))
                         {
                             Utility.WriteToLog(LogType.Info, module, "OnReceived", "Hibernation is not enabled!");
                             MessageBox.Show("Hibernation is not enabled on your system, canceling the action!", "Error");
@@ -238,7 +238,7 @@ namespace TelraRen.AutoExit.Tray
                         string macaddress = Utility.ReadStringFromRegistry(registrykey, "MACAddress");
                         if (macaddress.Length == 0)
                             macaddress = WOL.GetServerMacAddress(out wserver);
-                        WOL.SendWOLPacket(macaddress);
+                        WOL.SendWOLPacket(macaddress, Utility.ReadIntFromRegistry(registrykey, Utility.WOLPortValue, 9));
                         Utility.WriteToLog(LogType.Info, module, "Start", string.Format("Auto wake up message was sent to '{0}', Mac Address '{1}'!", wserver, macaddress));
                     }
                     catch (Exception ex)
@@ -330,7 +330,7 @@ namespace TelraRen.AutoExit.Tray
             try
             {
                 int pipetimeout = 764;
-                NativeDll.AESystemCall2(pipetimeout, 13, string.Empty, (int)ActionID.CancelShutdown, 80040001, string.Empty, 0, string.Empty);
+                NativeDll.AESystemCall2(pipetimeout, 13, string.Empty, (int)ShutdownMethod.CancelShutdown, 80040001, string.Empty, 0, string.Empty);
             }
             catch (Exception ex)
             {
@@ -344,7 +344,7 @@ namespace TelraRen.AutoExit.Tray
             string macaddress = Utility.ReadStringFromRegistry(registrykey, "MACAddress");
             if (macaddress.Length == 0)
                 macaddress = WOL.GetServerMacAddress(out wserver);
-            WOL.SendWOLPacket(macaddress);
+            WOL.SendWOLPacket(macaddress, Utility.ReadIntFromRegistry(registrykey, Utility.WOLPortValue, 9));
             MessageBox.Show(string.Format("Wake up message was sent to the server! Mac address:{0}", macaddress));
         }
         private void popWakeUpServerAutomaticallyMenuItem_CheckedChanged(object sender, EventArgs e)
