@@ -47,7 +47,8 @@ static class Helpers
         Form box = FindForm(f => f.Text == caption);
         box.Invoke(new MethodInvoker(() =>
         {
-            Button button = Controls(box).OfType<Button>().FirstOrDefault(b => b.DialogResult == result);
+            Button button = Controls(box).OfType<Button>()
+                .FirstOrDefault(b => b.DialogResult == result || b.Text.Replace("&", "") == result.ToString());
             if (button != null)
                 button.PerformClick();
             else
