@@ -16,8 +16,8 @@ public class TrayTests : IDisposable
 {
     static int nextPort = 8960;
     readonly int port = nextPort++;
-    readonly DlgClient client;
-    readonly Thread ui;
+    DlgClient client;
+    Thread ui;
     readonly int calls;
 
     public TrayTests()
@@ -26,6 +26,11 @@ public class TrayTests : IDisposable
         Helpers.Set(Utility.CancelShutdownEnabled, 1);
         Helpers.Set("AutoWOL", 0);
         calls = Helpers.EngineCalls().Length;
+        StartClient();
+    }
+
+    void StartClient()
+    {
         DlgClient created = null;
         ui = new Thread(() =>
         {
@@ -46,6 +51,21 @@ public class TrayTests : IDisposable
         if (!client.IsDisposed)
             client.Invoke(new MethodInvoker(client.Close));
         Assert.True(Helpers.WaitFor(() => client.IsDisposed));
+    }
+
+    /// <summary>A broadcast stays on this machine only inside an isolated network namespace (see README).</summary>
+    static bool Isolated
+    {
+        get { return NetworkInterface.GetAllNetworkInterfaces().All(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback); }
+    }
+
+    static void AssertMagicPacket(UdpClient receiver)
+    {
+        receiver.Client.ReceiveTimeout = 5000;
+        IPEndPoint from = null;
+        byte[] packet = receiver.Receive(ref from);
+        Assert.Equal(102, packet.Length);
+        Assert.Equal(new byte[] { 0x00, 0x11, 0x22, 0x33, 0x44, 0x55 }, packet.Skip(96).ToArray());
     }
 
     static AutoExitShutdownInfo Info(ShutdownMethod method)
@@ -139,8 +159,7 @@ public class TrayTests : IDisposable
     [Fact]
     public void WakeUpServerNow_BroadcastsTheMagicPacketToTheWOLPort()
     {
-        // A broadcast stays on this machine only inside an isolated network namespace (see README).
-        if (NetworkInterface.GetAllNetworkInterfaces().Any(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback))
+        if (!Isolated)
             return;
         Helpers.Set(Utility.MacAddressValue, "00:11:22:33:44:55");
         Helpers.Set(Utility.WOLPortValue, 8999);
@@ -148,12 +167,25 @@ public class TrayTests : IDisposable
         {
             Click("popWakeUpServerMenuItem");
             Helpers.AnswerBox("");
-            receiver.Client.ReceiveTimeout = 5000;
-            IPEndPoint from = null;
-            byte[] packet = receiver.Receive(ref from);
-            Assert.Equal(102, packet.Length);
-            Assert.Equal(new byte[] { 0x00, 0x11, 0x22, 0x33, 0x44, 0x55 }, packet.Skip(96).ToArray());
+            AssertMagicPacket(receiver);
         }
+    }
+
+    [Fact]
+    public void StartWithAutoWOL_WakesTheServer()
+    {
+        if (!Isolated)
+            return;
+        Dispose();
+        Helpers.Set("AutoWOL", 1);
+        Helpers.Set(Utility.MacAddressValue, "00:11:22:33:44:55");
+        Helpers.Set(Utility.WOLPortValue, 8999);
+        using (UdpClient receiver = new UdpClient(new IPEndPoint(IPAddress.Any, 8999)))
+        {
+            StartClient();
+            AssertMagicPacket(receiver);
+        }
+        Assert.True(Helpers.Field<ToolStripMenuItem>(client, "popWakeUpServerAutomaticallyMenuItem").Checked);
     }
 
     [Fact]
