@@ -220,5 +220,7 @@ public class TrayTests : IDisposable
         Helpers.AnswerBox("Info", DialogResult.Yes);
         Assert.True(Helpers.WaitFor(() => client.IsDisposed));
         Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
+        // A shown icon would be taken out of the tray by the finalizer after the display is gone, and hang the process.
+        Assert.False(Helpers.Field<NotifyIcon>(client, "notifyIcon1").Visible);
     }
 }

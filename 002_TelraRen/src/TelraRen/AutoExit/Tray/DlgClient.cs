@@ -297,6 +297,7 @@ namespace TelraRen.AutoExit.Tray
 
         private void DlgClient_FormClosing(object sender, FormClosingEventArgs e)
         {
+            notifyIcon1.Visible = false;
             try
             {
                 tcpListener.CloseConnection(0);
