@@ -10,9 +10,11 @@ using Xunit;
 
 static class Helpers
 {
+    /// <summary>Mono's registry sometimes refuses a write while another thread opens or closes the same key
+    /// ("marked for deletion"); WriteToRegistry then gives false, and the write is tried again.</summary>
     public static void Set(string name, object value)
     {
-        Utility.WriteToRegistry(Utility.TelraRenKey, name, value, value is int ? RegistryValueKind.DWord : RegistryValueKind.String);
+        Assert.True(WaitFor(() => Utility.WriteToRegistry(Utility.TelraRenKey, name, value, value is int ? RegistryValueKind.DWord : RegistryValueKind.String)));
     }
 
     public static void DeleteKey(string key)

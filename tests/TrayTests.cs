@@ -191,10 +191,13 @@ public class TrayTests : IDisposable
     [Fact]
     public void WakeUpServerAutomatically_WritesAutoWOL()
     {
-        Click("popWakeUpServerAutomaticallyMenuItem");
-        Assert.True(Helpers.WaitFor(() => Utility.ReadIntFromRegistry(Utility.TelraRenKey, "AutoWOL", -1) == 1));
-        Click("popWakeUpServerAutomaticallyMenuItem");
-        Assert.True(Helpers.WaitFor(() => Utility.ReadIntFromRegistry(Utility.TelraRenKey, "AutoWOL", -1) == 0));
+        // The click is awaited and the setting read after it: Mono's registry may refuse a write while
+        // another thread opens the same key.
+        ToolStripMenuItem item = Helpers.Field<ToolStripMenuItem>(client, "popWakeUpServerAutomaticallyMenuItem");
+        client.Invoke(new MethodInvoker(item.PerformClick));
+        Assert.Equal(1, Utility.ReadIntFromRegistry(Utility.TelraRenKey, "AutoWOL", -1));
+        client.Invoke(new MethodInvoker(item.PerformClick));
+        Assert.Equal(0, Utility.ReadIntFromRegistry(Utility.TelraRenKey, "AutoWOL", -1));
     }
 
     [Fact]
