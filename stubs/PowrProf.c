@@ -6,18 +6,18 @@
 
 typedef struct { unsigned int Granularity, Capacity; } BATTERY_REPORTING_SCALE;
 
-/* As PowerManager's SYSTEM_POWER_CAPABILITIES is marshalled: each Boolean a 4-byte BOOL. */
+/* The native layout: each Boolean a one-byte BOOLEAN. */
 typedef struct {
-    int PowerButtonPresent, SleepButtonPresent, LidPresent;
-    int SystemS1, SystemS2, SystemS3, SystemS4, SystemS5;
-    int HiberFilePresent, FullWake, VideoDimPresent, ApmPresent, UpsPresent;
-    int ThermalControl, ProcessorThrottle;
+    unsigned char PowerButtonPresent, SleepButtonPresent, LidPresent;
+    unsigned char SystemS1, SystemS2, SystemS3, SystemS4, SystemS5;
+    unsigned char HiberFilePresent, FullWake, VideoDimPresent, ApmPresent, UpsPresent;
+    unsigned char ThermalControl, ProcessorThrottle;
     unsigned char ProcessorMinThrottle, ProcessorMaxThrottle;
-    int FastSystemS4;
+    unsigned char FastSystemS4;
     unsigned char spare2[3];
-    int DiskSpinDown;
+    unsigned char DiskSpinDown;
     unsigned char spare3[8];
-    int SystemBatteriesPresent, BatteriesAreShortTerm;
+    unsigned char SystemBatteriesPresent, BatteriesAreShortTerm;
     BATTERY_REPORTING_SCALE BatteryScale[3];
     int AcOnLineWake, SoftLidWake, RtcWake, MinDeviceWakeState, DefaultLowLatencyWake;
 } SYSTEM_POWER_CAPABILITIES;

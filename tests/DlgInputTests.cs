@@ -25,6 +25,7 @@ public class DlgInputTests
     [Fact]
     public void MacMode_AcceptsMacAddressesWithEitherSeparator()
     {
+        Helpers.Set(Utility.WOWFqdn, "wake.example");
         using (DlgInput dialog = new DlgInput { Mode = InputMode.Mac, MacAddress = "00:00:00:00:00:01" })
         {
             string shown = null;
@@ -37,6 +38,7 @@ public class DlgInputTests
             Assert.Equal(DialogResult.OK, result);
             Assert.Equal("00:11:22:33:44:55,66-77-88-99-AA-BB", dialog.MacAddress);
         }
+        Assert.Equal("wake.example", Utility.ReadStringFromRegistry(Utility.TelraRenKey, Utility.WOWFqdn));
     }
 
     [Fact]
@@ -100,12 +102,16 @@ public class DlgInputTests
     }
 
     [Fact]
-    public void NormalMode_GivesBackTheMessage()
+    public void NormalMode_GivesBackTheMessage_AndKeepsTheWakeUpSettings()
     {
+        Helpers.Set(Utility.WOWMac, "00:11:22:33:44:55");
+        Helpers.Set(Utility.WOWFqdn, "wake.example");
         using (DlgInput dialog = new DlgInput { Mode = InputMode.Normal })
         {
             Assert.Equal(DialogResult.OK, Show(dialog, d => Box(d, "MessageTextbox").Text = "Back in five minutes"));
             Assert.Equal("Back in five minutes", dialog.Message);
         }
+        Assert.Equal("00:11:22:33:44:55", Utility.ReadStringFromRegistry(Utility.TelraRenKey, Utility.WOWMac));
+        Assert.Equal("wake.example", Utility.ReadStringFromRegistry(Utility.TelraRenKey, Utility.WOWFqdn));
     }
 }

@@ -51,6 +51,12 @@ public class LibraryTests
         Helpers.DeleteKey(cache);
         Assert.Equal("00-00-00-00-00-00", WOL.GetMacAddress("localhost"));
         Assert.Equal("00-00-00-00-00-00", Utility.ReadStringFromRegistry(cache, Utility.MacAddressValue));
+
+        // No interface holds 127.0.0.2 and nothing answers ARP for it: nothing found, nothing cached.
+        cache = Utility.TelraRenKey + @"\127.0.0.2";
+        Helpers.DeleteKey(cache);
+        Assert.Equal("00:00:00:00:00:00", WOL.GetMacAddress("127.0.0.2"));
+        Assert.Equal("", Utility.ReadStringFromRegistry(cache, Utility.MacAddressValue));
     }
 
     [Fact]

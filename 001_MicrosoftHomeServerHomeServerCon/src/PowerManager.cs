@@ -84,35 +84,35 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
         /// </summary>
         private struct SYSTEM_POWER_CAPABILITIES
         {
-            public Boolean PowerButtonPresent;
-            public Boolean SleepButtonPresent;
-            public Boolean LidPresent;
-            public Boolean SystemS1;
-            public Boolean SystemS2;
-            public Boolean SystemS3;
-            public Boolean SystemS4;
-            public Boolean SystemS5;
-            public Boolean HiberFilePresent;
-            public Boolean FullWake;
-            public Boolean VideoDimPresent;
-            public Boolean ApmPresent;
-            public Boolean UpsPresent;
-            public Boolean ThermalControl;
-            public Boolean ProcessorThrottle;
+            [MarshalAs(UnmanagedType.U1)] public Boolean PowerButtonPresent;
+            [MarshalAs(UnmanagedType.U1)] public Boolean SleepButtonPresent;
+            [MarshalAs(UnmanagedType.U1)] public Boolean LidPresent;
+            [MarshalAs(UnmanagedType.U1)] public Boolean SystemS1;
+            [MarshalAs(UnmanagedType.U1)] public Boolean SystemS2;
+            [MarshalAs(UnmanagedType.U1)] public Boolean SystemS3;
+            [MarshalAs(UnmanagedType.U1)] public Boolean SystemS4;
+            [MarshalAs(UnmanagedType.U1)] public Boolean SystemS5;
+            [MarshalAs(UnmanagedType.U1)] public Boolean HiberFilePresent;
+            [MarshalAs(UnmanagedType.U1)] public Boolean FullWake;
+            [MarshalAs(UnmanagedType.U1)] public Boolean VideoDimPresent;
+            [MarshalAs(UnmanagedType.U1)] public Boolean ApmPresent;
+            [MarshalAs(UnmanagedType.U1)] public Boolean UpsPresent;
+            [MarshalAs(UnmanagedType.U1)] public Boolean ThermalControl;
+            [MarshalAs(UnmanagedType.U1)] public Boolean ProcessorThrottle;
             public Byte ProcessorMinThrottle;
             public Byte ProcessorMaxThrottle;
-            public Boolean FastSystemS4;
+            [MarshalAs(UnmanagedType.U1)] public Boolean FastSystemS4;
             /// <summary>
             /// The spare arrays only pad later fields to their native offsets. Their SizeConst
             /// values must stay as shown.
             /// </summary>
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
             public Byte[] spare2;
-            public Boolean DiskSpinDown;
+            [MarshalAs(UnmanagedType.U1)] public Boolean DiskSpinDown;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
             public Byte[] spare3;
-            public Boolean SystemBatteriesPresent;
-            public Boolean BatteriesAreShortTerm;
+            [MarshalAs(UnmanagedType.U1)] public Boolean SystemBatteriesPresent;
+            [MarshalAs(UnmanagedType.U1)] public Boolean BatteriesAreShortTerm;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
             public BATTERY_REPORTING_SCALE[] BatteryScale;
             public SYSTEM_POWER_STATE AcOnLineWake;

@@ -111,7 +111,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
             
             try
             {
-                s = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key, true);
+                s = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key, false);
                 if (s == null)
                 {
                     s = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(key);
@@ -241,7 +241,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
             if (loggingLevel >= 1 || logType == LogType.Error)
             {
                 string filename;
-                FileStream fs;
+                FileStream fs = null;
                 StreamWriter outStream;
                 string value;
 
@@ -311,6 +311,11 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
                     { 
                     }
                 }
+                finally
+                {
+                    if (fs != null)
+                        fs.Close();
+                }
             }
         }
 
@@ -322,21 +327,30 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
         /// <returns></returns>
         public static ServiceControllerStatus StartService(string serviceName, TimeSpan timeout)
         {
-            // Only InvalidOperationException is caught. A timeout from WaitForStatus leaves this
-            // method as an exception. The status returned is queried afresh.
+            // A service that is not installed, or that does not reach Running within the timeout,
+            // is no exception here. The status returned is queried afresh.
+            System.ServiceProcess.ServiceController sc = null;
             try
             {
-                System.ServiceProcess.ServiceController sc = new ServiceController(serviceName);
+                sc = new ServiceController(serviceName);
                 if (sc.Status != ServiceControllerStatus.Running)
                 {
                     sc.Start();
                     sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
                 }
-                sc.Close();
             }
             catch (InvalidOperationException)
             {
                 //service not installed
+            }
+            catch (System.ServiceProcess.TimeoutException)
+            {
+                //status not reached in time; the status queried below tells where it stands
+            }
+            finally
+            {
+                if (sc != null)
+                    sc.Close();
             }
 
             return GetServiceStatus(serviceName);
@@ -351,19 +365,28 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
         public static ServiceControllerStatus StopService(string serviceName, TimeSpan timeout)
         {
             // Same contract as StartService, waiting for Stopped instead of Running.
+            System.ServiceProcess.ServiceController sc = null;
             try
             {
-                System.ServiceProcess.ServiceController sc = new ServiceController(serviceName);
+                sc = new ServiceController(serviceName);
                 if (sc.Status != ServiceControllerStatus.Stopped)
                 {
                     sc.Stop();
                     sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
                 }
-                sc.Close();
             }
             catch (InvalidOperationException)
             {
                 //service not installed
+            }
+            catch (System.ServiceProcess.TimeoutException)
+            {
+                //status not reached in time; the status queried below tells where it stands
+            }
+            finally
+            {
+                if (sc != null)
+                    sc.Close();
             }
 
             return GetServiceStatus(serviceName);

@@ -331,12 +331,17 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
 
                 string[] sredAd = new string[3];
 
+                // Stays empty when no address answers, so that nothing is returned as found.
+                macAddress = String.Empty;
                 foreach (IPAddress ia in ipAddresses)
                 {
                     sredAd[1] = ia.ToString();
                     byte[] mac = new byte[6];
                     int len = mac.Length;
-                    NativeDll.SendARP((int)ia.Address, 0, mac, ref len);
+                    if (NativeDll.SendARP((int)ia.Address, 0, mac, ref len) != 0)
+                    {
+                        continue;
+                    }
                     // BitConverter gives upper-case dash-separated hex, for example
                     // "00-1A-2B-3C-4D-5E", a form SendWOLPacket accepts.
                     string macAddressString = BitConverter.ToString(mac, 0, 6);
@@ -373,31 +378,37 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
         {
             Utility.WriteToLog(LogType.Debug, module, "SendPacket", "ENTER");
             UdpClient c = new UdpClient();
-
-            // For UDP, Connect only sets the default destination; no packet is sent here.
-            c.Connect(ipAddress, port);
-
-            byte[] datagram = new byte[17 * 6];
-
-            // 6 times 0xFF
-            for (int j = 0; j < 6; ++j)
+            try
             {
-                datagram[j] = 0xFF;
-            }
+                // For UDP, Connect only sets the default destination; no packet is sent here.
+                c.Connect(ipAddress, port);
 
-            // 16 times Mac Address
-            for (int i = 1; i <= 16; ++i)
-            {
+                byte[] datagram = new byte[17 * 6];
+
+                // 6 times 0xFF
                 for (int j = 0; j < 6; ++j)
                 {
-                    // Copy i starts at byte i * 6, so copy 1 fills bytes 6–11 and copy 16 fills
-                    // bytes 96–101.
-                    datagram[i * 6 + j] = macAddress[j];
+                    datagram[j] = 0xFF;
                 }
+
+                // 16 times Mac Address
+                for (int i = 1; i <= 16; ++i)
+                {
+                    for (int j = 0; j < 6; ++j)
+                    {
+                        // Copy i starts at byte i * 6, so copy 1 fills bytes 6–11 and copy 16 fills
+                        // bytes 96–101.
+                        datagram[i * 6 + j] = macAddress[j];
+                    }
+                }
+                Utility.WriteToLog(LogType.Debug, module, "SendPacket", "Send now...");
+                // Returns the number of bytes sent, 102 on success.
+                return c.Send(datagram, datagram.Length);
             }
-            Utility.WriteToLog(LogType.Debug, module, "SendPacket", "Send now...");
-            // Returns the number of bytes sent, 102 on success.
-            return c.Send(datagram, datagram.Length);
+            finally
+            {
+                c.Close();
+            }
         }
         #endregion
     }

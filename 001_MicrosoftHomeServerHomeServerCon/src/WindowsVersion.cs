@@ -104,6 +104,10 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
                                 {
                                     versionString += " Advanced Server";
                                 }
+                                else if (osVersionInfo.wProductType == NativeMethods.VER_NT_WORKSTATION)
+                                {
+                                    versionString += " Professional";
+                                }
                                 else
                                 {
                                     versionString += " Server";
@@ -207,10 +211,10 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
                         switch (osVersionInfo.dwMinorVersion)
                         {
                             case 0:
-                                versionString = "Windows Vista";
+                                versionString = osVersionInfo.wProductType == NativeMethods.VER_NT_WORKSTATION ? "Windows Vista" : "Windows Server 2008";
                                 break;
                             case 1:
-                                versionString = "Windows 7";
+                                versionString = osVersionInfo.wProductType == NativeMethods.VER_NT_WORKSTATION ? "Windows 7" : "Windows Server 2008 R2";
                                 break;
                         }
 
@@ -239,41 +243,41 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
                                     isHomeEdition = true;
                                     break;
                                 case NativeMethods.PRODUCT_STARTER:
-                                    versionString += "Starter Edition";
+                                    versionString += " Starter Edition";
                                     isHomeEdition = true;
                                     break;
                                 case NativeMethods.PRODUCT_CLUSTER_SERVER:
-                                    versionString += "Cluster Server Edition";
+                                    versionString += " Cluster Server Edition";
                                     break;
                                 case NativeMethods.PRODUCT_DATACENTER_SERVER:
-                                    versionString += "Datacenter Edition";
+                                    versionString += " Datacenter Edition";
                                     break;
                                 case NativeMethods.PRODUCT_DATACENTER_SERVER_CORE:
-                                    versionString += "Datacenter Edition (core installation)";
+                                    versionString += " Datacenter Edition (core installation)";
                                     break;
                                 case NativeMethods.PRODUCT_ENTERPRISE_SERVER:
-                                    versionString += "Enterprise Edition";
+                                    versionString += " Enterprise Edition";
                                     break;
                                 case NativeMethods.PRODUCT_ENTERPRISE_SERVER_CORE:
-                                    versionString += "Enterprise Edition (core installation)";
+                                    versionString += " Enterprise Edition (core installation)";
                                     break;
                                 case NativeMethods.PRODUCT_ENTERPRISE_SERVER_IA64:
-                                    versionString += "Enterprise Edition for Itanium-based Systems";
+                                    versionString += " Enterprise Edition for Itanium-based Systems";
                                     break;
                                 case NativeMethods.PRODUCT_SMALLBUSINESS_SERVER:
-                                    versionString += "Small Business Server";
+                                    versionString += " Small Business Server";
                                     break;
                                 case NativeMethods.PRODUCT_SMALLBUSINESS_SERVER_PREMIUM:
-                                    versionString += "Small Business Server Premium Edition";
+                                    versionString += " Small Business Server Premium Edition";
                                     break;
                                 case NativeMethods.PRODUCT_STANDARD_SERVER:
-                                    versionString += "Standard Edition";
+                                    versionString += " Standard Edition";
                                     break;
                                 case NativeMethods.PRODUCT_STANDARD_SERVER_CORE:
-                                    versionString += "Standard Edition (core installation)";
+                                    versionString += " Standard Edition (core installation)";
                                     break;
                                 case NativeMethods.PRODUCT_WEB_SERVER:
-                                    versionString += "Web Server Edition";
+                                    versionString += " Web Server Edition";
                                     break;
                                 default:
                                     versionString += " Unknown";

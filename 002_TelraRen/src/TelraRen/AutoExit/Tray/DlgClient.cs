@@ -99,7 +99,7 @@ namespace TelraRen.AutoExit.Tray
                 MessageType amsgtype = AEProtocol.GetMessageType(msgrec, out msgvalues);
                 if (amsgtype == MessageType.AProtocolIncorrect)
                 {
-                    tcpListener.SendData(0, string.Format("{0}Incorrect version:{1}{2}", AEProtocol.Err, msgvalues[0], AEProtocol.Eot));
+                    tcpListener.SendData(tcpListener.GetSenderId(socket), string.Format("{0}Incorrect version:{1}{2}", AEProtocol.Err, msgvalues[0], AEProtocol.Eot));
                     return;
                 }
                 #region Action
@@ -162,10 +162,9 @@ namespace TelraRen.AutoExit.Tray
                         delay = 30;
                     long forcetimeout;
                     long.TryParse(msgvalues[4], out forcetimeout);
-                    m_MessageText = messagetext;
                     Thread t = new Thread(_ShowMessage);
                     t.Name = "_ShowMessage";
-                    t.Start();
+                    t.Start(messagetext);
                 }
                 #endregion
             }
@@ -186,14 +185,13 @@ namespace TelraRen.AutoExit.Tray
 
         #region Service events
 
-        string m_MessageText;
-        void _ShowMessage()
+        void _ShowMessage(object messageText)
         {
             try
             {
                 using (DlgMessage f = new DlgMessage())
                 {
-                    f.WarningMessage = m_MessageText;
+                    f.WarningMessage = (string)messageText;
                     f.ShowDialog();
                 }
             }
@@ -300,9 +298,9 @@ namespace TelraRen.AutoExit.Tray
             notifyIcon1.Visible = false;
             try
             {
-                tcpListener.CloseConnection(0);
                 if (tcpListener != null)
                 {
+                    tcpListener.CloseConnection(0);
                     if (!tcpListener.StopListening())
                     {
                         Utility.WriteToLog(LogType.Info, module, "FormClosing", "Could not stop listener! (Just ignore)");

@@ -158,11 +158,16 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
             wolPort = Convert.ToInt32(WOLPortNumericUpDown.Value);
             message = MessageTextbox.Text;
 
-            // Both values are saved in every mode, so confirming a Normal message also overwrites
-            // the saved wake-up MAC list with the message text and the host name with the hidden
-            // host box's text.
-            Utility.WriteToRegistry(@"SOFTWARE\TelraRen\AutoExit", "WOWFqdn", machine, RegistryValueKind.String);
-            Utility.WriteToRegistry(@"SOFTWARE\TelraRen\AutoExit", "WOWMac", message, RegistryValueKind.String);
+            // The host name is saved only in wake-up mode, where its box is shown, and the MAC list
+            // only in the two MAC modes, so a Normal message leaves the wake-up settings alone.
+            if (mode == InputMode.MacIpPort)
+            {
+                Utility.WriteToRegistry(@"SOFTWARE\TelraRen\AutoExit", "WOWFqdn", machine, RegistryValueKind.String);
+            }
+            if (mode != InputMode.Normal)
+            {
+                Utility.WriteToRegistry(@"SOFTWARE\TelraRen\AutoExit", "WOWMac", message, RegistryValueKind.String);
+            }
             DialogResult = DialogResult.OK;
         }
 
