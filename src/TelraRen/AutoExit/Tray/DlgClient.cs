@@ -209,7 +209,7 @@ namespace TelraRen.AutoExit.Tray
                 Utility.WriteToLog(LogType.Info, module, "Start", "===================================================");
                 Utility.WriteToLog(LogType.Info, module, "Start", "Client loaded");
                 #region Cancel shutdown
-                int csenabled = Utility.ReadIntFromRegistry(registrykey, "CancelShutdownEnabled", 1);
+                int csenabled = Utility.ReadIntFromRegistry(registrykey, Utility.CancelShutdownEnabled, 1);
                 if (csenabled == 1)
                 {
                     popCancelShutdownMenuItem.Visible = true;
@@ -233,7 +233,7 @@ namespace TelraRen.AutoExit.Tray
                     try
                     {
                         string wserver = string.Empty;
-                        string macaddress = Utility.ReadStringFromRegistry(registrykey, "MACAddress");
+                        string macaddress = Utility.ReadStringFromRegistry(registrykey, Utility.MacAddressValue);
                         if (macaddress.Length == 0)
                             macaddress = WOL.GetServerMacAddress(out wserver);
                         WOL.SendWOLPacket(macaddress, Utility.ReadIntFromRegistry(registrykey, Utility.WOLPortValue, 9));
@@ -248,7 +248,7 @@ namespace TelraRen.AutoExit.Tray
                 #region TCP listener                
                 if (tcpListener == null)
                 {
-                    int port = Utility.ReadIntFromRegistry(registrykey, "PortTray", AEProtocol.PortTray);
+                    int port = Utility.ReadIntFromRegistry(registrykey, Utility.PortTrayValue, AEProtocol.PortTray);
                     if ((port <= 0) || (port >= 65536))
                         port = AEProtocol.PortTray;
                     Utility.WriteToLog(LogType.Info, module, "Start", string.Format("Start listening on port:{0}", port));
@@ -329,7 +329,7 @@ namespace TelraRen.AutoExit.Tray
             try
             {
                 int pipetimeout = 764;
-                NativeDll.AESystemCall2(pipetimeout, 13, string.Empty, (int)ShutdownMethod.CancelShutdown, 80040001, string.Empty, 0, string.Empty);
+                NativeDll.AESystemCall2(pipetimeout, (int)ShutdownMethod.CancelShutdown, string.Empty, (int)ShutdownMethod.CancelShutdown, 80040001, string.Empty, 0, string.Empty);
             }
             catch (Exception ex)
             {
@@ -340,7 +340,7 @@ namespace TelraRen.AutoExit.Tray
         private void popWakeUpServerMenuItem_Click(object sender, EventArgs e)
         {
             string wserver;
-            string macaddress = Utility.ReadStringFromRegistry(registrykey, "MACAddress");
+            string macaddress = Utility.ReadStringFromRegistry(registrykey, Utility.MacAddressValue);
             if (macaddress.Length == 0)
                 macaddress = WOL.GetServerMacAddress(out wserver);
             WOL.SendWOLPacket(macaddress, Utility.ReadIntFromRegistry(registrykey, Utility.WOLPortValue, 9));

@@ -162,11 +162,11 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
             // only in the two MAC modes, so a Normal message leaves the wake-up settings alone.
             if (mode == InputMode.MacIpPort)
             {
-                Utility.WriteToRegistry(@"SOFTWARE\TelraRen\AutoExit", "WOWFqdn", machine, RegistryValueKind.String);
+                Utility.WriteToRegistry(Utility.TelraRenKey, Utility.WOWFqdn, machine, RegistryValueKind.String);
             }
             if (mode != InputMode.Normal)
             {
-                Utility.WriteToRegistry(@"SOFTWARE\TelraRen\AutoExit", "WOWMac", message, RegistryValueKind.String);
+                Utility.WriteToRegistry(Utility.TelraRenKey, Utility.WOWMac, message, RegistryValueKind.String);
             }
             DialogResult = DialogResult.OK;
         }
@@ -200,7 +200,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
                 lblLabelText.Text = LanguageResources.GetString("HeaderMACaddress", "MAC address");
 
                 string mac =
-                    Utility.ReadStringFromRegistry(@"SOFTWARE\TelraRen\AutoExit", "WOWMac");
+                    Utility.ReadStringFromRegistry(Utility.TelraRenKey, Utility.WOWMac);
                 MessageTextbox.MaxLength = 17 * 20 + 19;
                 // With nothing saved yet, a sample address in the expected format is shown instead
                 // of an empty box, which would cancel the dialog on OK.
@@ -216,7 +216,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
                 FQDNLabel.Visible = true;
                 FQDNLabel.Text = LanguageResources.GetString("FQDN", "Fully Qualified Domain Name:");
                 FQDNTextBox.Visible = true;
-                FQDNTextBox.Text = Utility.ReadStringFromRegistry(@"SOFTWARE\TelraRen\AutoExit", "WOWFqdn");
+                FQDNTextBox.Text = Utility.ReadStringFromRegistry(Utility.TelraRenKey, Utility.WOWFqdn);
                 WOLPortLabel.Visible = true;
                 WOLPortLabel.Text = LanguageResources.GetString("Port", "Port:");
                 WOLPortNumericUpDown.Visible = true;

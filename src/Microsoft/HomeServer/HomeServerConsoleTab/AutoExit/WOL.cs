@@ -228,10 +228,10 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
                     .OpenSubKey(@"SOFTWARE\Microsoft\Windows Home Server\Transport\Clients");
                 foreach (string name in open_key.GetSubKeyNames())
                 {
-                    string macName = Utility.ReadStringFromRegistry(@"SOFTWARE\Microsoft\Windows Home Server\Transport\Clients\" + name, "MachineName");
+                    string macName = Utility.ReadStringFromRegistry(@"SOFTWARE\Microsoft\Windows Home Server\Transport\Clients\" + name, Utility.MachineName);
                     if (macName.Equals(computerName, StringComparison.OrdinalIgnoreCase))
                     {
-                        macAddress = Utility.ReadStringFromRegistry(@"SOFTWARE\Microsoft\Windows Home Server\Transport\Clients\" + name, "MACAddress");
+                        macAddress = Utility.ReadStringFromRegistry(@"SOFTWARE\Microsoft\Windows Home Server\Transport\Clients\" + name, Utility.MacAddressValue);
                         found = true;
                         break;
                     }
