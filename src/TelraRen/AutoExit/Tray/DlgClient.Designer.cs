@@ -120,7 +120,7 @@ namespace TelraRen.AutoExit.Tray
             this.ShowInTaskbar = false;
             this.Text = "AutoExit for WHS Client Tray";
             this.WindowState = System.Windows.Forms.FormWindowState.Minimized;
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.DlgClient_Load);
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.DlgClient_FormClosing);
             this.contextMenuStrip1.ResumeLayout(false);
             this.ResumeLayout(false);

@@ -66,9 +66,7 @@ namespace TelraRen.AutoExit.Tray
             {
                 if (socket != null)
                 {
-                    int SenderID = tcpListener.GetSenderId(socket);
-                    string machinename = SenderID.ToString();
-                    Utility.WriteToLog(LogType.Info, module, "OnDisconnect", string.Format("Disconnected..."));
+                    Utility.WriteToLog(LogType.Info, module, "OnDisconnect", "Disconnected...");
                 }
             }
             catch (Exception ex)
@@ -84,7 +82,7 @@ namespace TelraRen.AutoExit.Tray
 
         void tcpListener_OnStartListening()
         {
-            Utility.WriteToLog(LogType.Info, module, "OnStartListening", string.Format("Start listening..."));
+            Utility.WriteToLog(LogType.Info, module, "OnStartListening", "Start listening...");
         }
 
         void tcpListener_OnReceived(System.Net.Sockets.Socket socket)
@@ -93,10 +91,9 @@ namespace TelraRen.AutoExit.Tray
             try
             {
                 string data = tcpListener.DataReceived;
-                string msgrec = data;
                 Utility.WriteToLog(LogType.Info, module, "OnReceived", string.Format("Received:'{0}'", data));
                 string[] msgvalues;
-                MessageType amsgtype = AEProtocol.GetMessageType(msgrec, out msgvalues);
+                MessageType amsgtype = AEProtocol.GetMessageType(data, out msgvalues);
                 if (amsgtype == MessageType.AProtocolIncorrect)
                 {
                     tcpListener.SendData(tcpListener.GetSenderId(socket), string.Format("{0}Incorrect version:{1}{2}", AEProtocol.Err, msgvalues[0], AEProtocol.Eot));
@@ -106,7 +103,7 @@ namespace TelraRen.AutoExit.Tray
                 if (data.StartsWith(AEProtocol.Act))
                 {
                     Utility.WriteToLog(LogType.Info, module, "OnReceived", "Decoding action");
-                    int version = 0, actionid = 0, delay = 60, forcetimeout = 80040001, sessionid = 0; ;
+                    int version = 0, actionid = 0, delay = 60, forcetimeout = 80040001, sessionid = 0;
                     string actionname = "ActionName", source = "";
                     string amountof = "", todo = "", issuespending;
                     long filesize;
@@ -281,7 +278,7 @@ namespace TelraRen.AutoExit.Tray
 
         #endregion
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void DlgClient_Load(object sender, EventArgs e)
         {
             this.Hide();
         }
