@@ -24,17 +24,17 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
             // out.
             Utility.WriteToLog(LogType.Debug, module, "SendWOLPacket", "ENTER:" + macAddress);
             string[] mac = null;
-            string[] k = macAddress.Split(',');
+            string[] macAddresses = macAddress.Split(',');
             byte[] macBytes;
             int index;
-            foreach (string i in k)
+            foreach (string address in macAddresses)
             {
                 // ':' is tried first and '-' second. If neither gives six parts, the entry is
                 // rejected.
-                mac = i.Split(':');
+                mac = address.Split(':');
                 if (mac.Length != 6)
                 {
-                    mac = i.Split('-');
+                    mac = address.Split('-');
                 }
 
                 macBytes = new byte[6];
@@ -64,15 +64,15 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
         {
             Utility.WriteToLog(LogType.Debug, module, "SendWOLPacket", "ENTER:" + macAddress);
             string[] mac = null;
-            string[] k = macAddress.Split(',');
+            string[] macAddresses = macAddress.Split(',');
             byte[] macBytes;
             int index;
-            foreach (string i in k)
+            foreach (string address in macAddresses)
             {
-                mac = i.Split(':');
+                mac = address.Split(':');
                 if (mac.Length != 6)
                 {
-                    mac = i.Split('-');
+                    mac = address.Split('-');
                 }
 
                 macBytes = new byte[6];
@@ -329,13 +329,10 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
                 hostEntry = Dns.GetHostByName(computerName);
                 IPAddress[] ipAddresses = hostEntry.AddressList;
 
-                string[] sredAd = new string[3];
-
                 // Stays empty when no address answers, so that nothing is returned as found.
                 macAddress = String.Empty;
                 foreach (IPAddress ia in ipAddresses)
                 {
-                    sredAd[1] = ia.ToString();
                     byte[] mac = new byte[6];
                     int len = mac.Length;
                     if (NativeDll.SendARP((int)ia.Address, 0, mac, ref len) != 0)
@@ -344,10 +341,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
                     }
                     // BitConverter gives upper-case dash-separated hex, for example
                     // "00-1A-2B-3C-4D-5E", a form SendWOLPacket accepts.
-                    string macAddressString = BitConverter.ToString(mac, 0, 6);
-                    sredAd[2] = macAddressString;
-
-                    macAddress = macAddressString;
+                    macAddress = BitConverter.ToString(mac, 0, 6);
                 }
 
                 Utility.WriteToLog(LogType.Debug, module, "_GetMacFromNetwork", "EXIT>Mac address Network:" + macAddress);
