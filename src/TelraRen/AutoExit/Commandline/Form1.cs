@@ -115,7 +115,6 @@ namespace TelraRen.AutoExit.Commandline
 		{
 			string msg = "Syntax: ipaddress /option\r";
 			msg = msg + "Machinename : IP address of the remote machine that you want to execute the action on\r";
-			msg = msg + string.Empty;
 			msg= msg + "\rOptions\r";
 			msg= msg + " /logoff :Log off the current user\r";
 			msg = msg + " /logoffforce :Log off the current user with force\r";

@@ -273,7 +273,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
                 // MessageTextbox
                 // 
                 resources.ApplyResources(MessageTextbox, "MessageTextbox");
-                MessageTextbox.BackColor = Color.FromArgb(((int) (((byte) (255)))), ((int) (((byte) (255)))), ((int) (((byte) (255)))));
+                MessageTextbox.BackColor = Color.FromArgb(255, 255, 255);
                 MessageTextbox.ForeColor = SystemColors.WindowText;
                 MessageTextbox.Name = "MessageTextbox";
                 // 
@@ -319,7 +319,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.AutoExit
                 // FQDNTextBox
                 // 
                 resources.ApplyResources(FQDNTextBox, "FQDNTextBox");
-                FQDNTextBox.BackColor = Color.FromArgb(((int) (((byte) (255)))), ((int) (((byte) (255)))), ((int) (((byte) (255)))));
+                FQDNTextBox.BackColor = Color.FromArgb(255, 255, 255);
                 FQDNTextBox.ForeColor = SystemColors.WindowText;
                 FQDNTextBox.Name = "FQDNTextBox";
                 // 
